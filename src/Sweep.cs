@@ -236,9 +236,10 @@ internal static class Sweep
     {
         // IPv4 only, matching the InterNetwork filter used on STUN addresses.
         var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        // keep ICMP "port unreachable" replies from failing the next receive
+        // keep ICMP "port unreachable" replies from failing the next receive (a Windows-only
+        // control; elsewhere such replies don't reach an unconnected socket's receive)
         const uint SIO_UDP_CONNRESET = 0x9800000C;
-        s.IOControl(unchecked((int)SIO_UDP_CONNRESET), new byte[4], null);
+        if (OperatingSystem.IsWindows()) s.IOControl(unchecked((int)SIO_UDP_CONNRESET), new byte[4], null);
         // Binds on all local interfaces.
         s.Bind(new IPEndPoint(IPAddress.Any, port));
         return s;

@@ -13,6 +13,13 @@ internal static class Wire
 {
     static readonly byte[] Magic = "TBNT"u8.ToArray();
 
+    // Packet types: the first byte of every sealed header.
+    public const byte Probe = 1, ProbeAck = 2, Confirm = 3, Ping = 4, Pong = 5, Text = 6, Bye = 7;
+
+    // The same code gives the same 256-bit key on both sides; PBKDF2 makes guessing codes slow.
+    public static byte[] Key(string code) =>
+        Rfc2898DeriveBytes.Pbkdf2(code, "nattest key"u8, 600_000, HashAlgorithmName.SHA256, 32);
+
     // "ABCDE-FGHJK-MNPQR-STVWX-YZ234": 25 characters in five groups of five. The alphabet
     // leaves out 0/O, 1/I/L and U, so the code is hard to misread when read aloud.
     public static string NewCode()
@@ -42,7 +49,9 @@ internal static class Wire
         var pkt = new byte[16 + plain.Length + 16];
         Magic.CopyTo(pkt, 0);
         RandomNumberGenerator.Fill(pkt.AsSpan(4, 12));
-        aes.Encrypt(pkt.AsSpan(4, 12), plain, pkt.AsSpan(16, plain.Length), pkt.AsSpan(16 + plain.Length, 16), Magic);
+        // One AesGcm is shared by the send loop and every receive loop, and it is not safe for
+        // concurrent use, so each call holds its lock.
+        lock (aes) aes.Encrypt(pkt.AsSpan(4, 12), plain, pkt.AsSpan(16, plain.Length), pkt.AsSpan(16 + plain.Length, 16), Magic);
         return pkt;
     }
 
@@ -58,7 +67,7 @@ internal static class Wire
         var plain = new byte[pkt.Length - 32];
         try
         {
-            aes.Decrypt(pkt.Slice(4, 12), pkt.Slice(16, plain.Length), pkt.Slice(16 + plain.Length, 16), plain, Magic);
+            lock (aes) aes.Decrypt(pkt.Slice(4, 12), pkt.Slice(16, plain.Length), pkt.Slice(16 + plain.Length, 16), plain, Magic);
         }
         catch (CryptographicException) { return null; }
         return new Msg(plain[0], plain.AsSpan(1, 16).ToArray(),
