@@ -70,5 +70,9 @@ public sealed class Nattest : IDisposable
         return P.ExitCode;
     }
 
-    public void Dispose() { if (!P.HasExited) P.Kill(); }
+    public void Dispose()
+    {
+        if (!P.HasExited) { P.Kill(); P.WaitForExit(); }
+        Directory.Delete(Dir, true);
+    }
 }
