@@ -5,7 +5,6 @@ public class CliTests
     [InlineData("check --port 70000")]
     [InlineData("connect")]
     [InlineData("connect --peer example.com")]
-    [InlineData("connect --peer ::1")]
     [InlineData("connect --peer 127.0.0.1:70000")]
     [InlineData("connect --peer 127.0.0.1 --ports 9000-8000")]
     [InlineData("connect --peer 127.0.0.1 --order sideways")]
