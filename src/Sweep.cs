@@ -102,8 +102,8 @@ internal static class Sweep
                     // reachable.
                     target = new IPEndPoint(peer, RandomNumberGenerator.GetInt32(cli.PortLow, cli.PortHigh + 1));
                 }
-                // A probe is type 1 with an empty body, and each one takes a fresh counter.
-                try { socket.SendTo(Wire.Seal(aes, 1, mySession, state.NextCounter(), ReadOnlySpan<byte>.Empty), target); sent++; }
+                // A probe has an empty body, and each one takes a fresh counter.
+                try { socket.SendTo(Wire.Seal(aes, Wire.Probe, mySession, state.NextCounter(), ReadOnlySpan<byte>.Empty), target); sent++; }
                 catch (SocketException e) { state.SendErrors++; if (state.SendErrors <= 5) log.Line("send error: " + e.SocketErrorCode); }
                 next++;
             }
@@ -167,7 +167,7 @@ internal static class Sweep
             try { await Task.Delay(1000, stop.Token); } catch (OperationCanceledException) { }
         }
         log.Line(state.PeerConfirmed ? "the other side is on the same path." : "WARNING: no word from the other side on this path after 30 s; keeping it open anyway.");
-        // Keepalive task: every 15 s it sends a type 4 packet whose body is an 8-byte Stopwatch
+        // Keepalive task: every 15 s it sends a ping whose body is an 8-byte Stopwatch
         // timestamp. A silent peer is logged once per silent stretch.
         _ = Task.Run(async () =>
         {
@@ -177,7 +177,7 @@ internal static class Sweep
                 try { await Task.Delay(15000, stop.Token); } catch (OperationCanceledException) { break; }
                 var b = new byte[8];
                 BinaryPrimitives.WriteInt64BigEndian(b, Stopwatch.GetTimestamp());
-                state.Send(4, b);
+                state.Send(Wire.Ping, b);
                 var since = state.SinceHeard;
                 if (since.TotalSeconds > 60 && !silentNoted) { log.Line($"peer silent for {since.TotalSeconds:0} s (keepalives still going)"); silentNoted = true; }
                 // Hearing from the peer within 20 s re-arms the silence note.
@@ -195,7 +195,7 @@ internal static class Sweep
                 // The 1000-byte cap keeps a text packet within the 1065-byte maximum that
                 // Wire.Open accepts.
                 if (data.Length > 1000) { Console.WriteLine($"(too long: {data.Length} bytes, max {1000})"); continue; }
-                state.Send(6, data);
+                state.Send(Wire.Text, data);
                 // Unless log.Text is set, the file gets only the size of the text, not its words.
                 log.FileOnly(log.Text ? "me: " + line : $"me: text of {data.Length} bytes");
             }
@@ -206,7 +206,7 @@ internal static class Sweep
             try { await Task.Delay(200, stop.Token); } catch (OperationCanceledException) { }
         }
         // unless the other side left first, tell it we are leaving (twice, in case one is lost)
-        if (!state.PeerLeft) { state.Send(7, ReadOnlySpan<byte>.Empty); state.Send(7, ReadOnlySpan<byte>.Empty); }
+        if (!state.PeerLeft) { state.Send(Wire.Bye, ReadOnlySpan<byte>.Empty); state.Send(Wire.Bye, ReadOnlySpan<byte>.Empty); }
         log.Line($"session ended after {started.Elapsed:hh\\:mm\\:ss}: sent {state.TextsSent} texts, got {state.TextsReceived}; pings {state.PingsSent}, pongs {state.PongsReceived}, round trip median {state.RttMedian()} ms; " +
             $"dropped {state.Invalid} packets that weren't ours, {state.Replays} replays, {state.Foreign} from other addresses.");
         // Cancelling here also stops the keepalive task and the receive loops that share the
