@@ -100,16 +100,15 @@ sealed class Session(Log log, AesGcm aes, byte[] me)
     {
         if (!Connected) // probe phase: only probes, answers and confirms are taken
         {
-            var now = DateTimeOffset.UtcNow;
             // The allowed skew is 600,000 ms, ten minutes in either direction.
-            if (Math.Abs(now.ToUnixTimeMilliseconds() - m.TimeMs) > 600_000) return; // sender's clock too far off
+            if (Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - m.TimeMs) > 600_000) return; // sender's clock too far off
             switch (m.Type)
             {
                 case Wire.Probe:
                 {
-                    var key = from.ToString(); var now2 = Environment.TickCount64;
-                    if (_ackedAt.TryGetValue(key, out var t) && now2 - t < 100) return; // cap answers to a flooder
-                    _ackedAt[key] = now2;
+                    var key = from.ToString(); var now = Environment.TickCount64;
+                    if (_ackedAt.TryGetValue(key, out var t) && now - t < 100) return; // cap answers to a flooder
+                    _ackedAt[key] = now;
                     _log.Line($"probe from {from} reached UDP {((IPEndPoint)s.LocalEndPoint!).Port}: answering");
                     // The answer's body is the prober's own session, which the prober checks
                     // against its _me when the answer arrives.

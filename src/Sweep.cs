@@ -61,7 +61,7 @@ internal static class Sweep
         // Every socket, the main one included, gets its own receive loop over the shared Session.
         var readTasks = sockets.Select(s => Task.Run(() => state.Receive(s, peer, stop.Token))).ToList();
         var started = Stopwatch.StartNew();
-        var rate = (double)cli.Rate;
+        var rate = cli.Rate;
         long sent = 0, next = 0;
         var lastStats = Stopwatch.StartNew();
         var lastStunCheck = Stopwatch.StartNew();
@@ -194,7 +194,7 @@ internal static class Sweep
                 var data = Encoding.UTF8.GetBytes(line);
                 // The 1000-byte cap keeps a text packet within the 1065-byte maximum that
                 // Wire.Open accepts.
-                if (data.Length > 1000) { Console.WriteLine($"(too long: {data.Length} bytes, max {1000})"); continue; }
+                if (data.Length > 1000) { Console.WriteLine($"(too long: {data.Length} bytes, max 1000)"); continue; }
                 state.Send(Wire.Text, data);
                 // Unless log.Text is set, the file gets only the size of the text, not its words.
                 log.FileOnly(log.Text ? "me: " + line : $"me: text of {data.Length} bytes");
